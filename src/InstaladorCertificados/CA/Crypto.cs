@@ -47,7 +47,7 @@ namespace InstaladorCertificados.CA
             };
 
             // Machine keys go to the computer store; any other destination uses the token's CSP.
-            if (tipo == DestinoCertificado.COMPUTADOR)
+            if (tipo == DestinoCertificado.Windows)
                 csp.Flags = CspProviderFlags.UseMachineKeyStore;
             else
             {

@@ -9,7 +9,8 @@ namespace InstaladorCertificados.CA
         Digital,
         Avanzada,
         Simple,
-        None
+        None,
+        Completo
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.Pkcs;
@@ -17,7 +18,8 @@ namespace InstaladorCertificados.CA
         /// <param name="pkcs7">Bytes do PKCS7, binárias</param>
         public static void ImportCertificate(byte[] pkcs7)
         {
-            const string pkcs11Library = @"c:\Windows\system32\eTPKCS11.dll";
+            // ETOKEN_PKCS11 points at another PKCS#11 library, such as SoftHSM2 where no eToken is present.
+            var pkcs11Library = Environment.GetEnvironmentVariable("ETOKEN_PKCS11") ?? @"c:\Windows\system32\eTPKCS11.dll";
             // Checked first so a machine without the token middleware gets a readable message
             // instead of a native load error.
             if (!File.Exists(pkcs11Library))
@@ -89,9 +91,12 @@ namespace InstaladorCertificados.CA
             certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_LABEL, label));
             certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
             certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_SUBJECT, certificate.SubjectName.RawData));
-            // CKA_ID holds the hex SHA-1 thumbprint; FindCertificate must use the same value or
-            // the duplicate check never matches.
+            // CKA_ID, CKA_ISSUER and CKA_SERIAL_NUMBER hold the values that FindCertificate searches by.
             certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_ID, certificate.Thumbprint));
+            certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_ISSUER, certificate.IssuerName.RawData));
+            // The serial is the DER INTEGER of the certificate's own big-endian bytes.
+            certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER,
+                new DerInteger(certificate.SerialNumberBytes.ToArray()).GetDerEncoded()));
             certificateAttributes.Add(objectAttributeFactory.Create(CKA.CKA_VALUE, certificate.RawData));
 
             return certificateAttributes;
@@ -108,7 +113,7 @@ namespace InstaladorCertificados.CA
                 objectAttributeFactory.Create(CKA.CKA_ID, certificate.Thumbprint),
                 objectAttributeFactory.Create(CKA.CKA_ISSUER, certificate.IssuerName.RawData),
                 objectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER,
-                    new DerInteger(certificate.GetSerialNumber()).GetDerEncoded())
+                    new DerInteger(certificate.SerialNumberBytes.ToArray()).GetDerEncoded())
             };
 
             IList<IObjectHandle> foundObject = session.FindAllObjects(searchTemplate);

@@ -13,7 +13,7 @@ namespace InstaladorWindows.Pages
     using Windows.Storage;
     using InstaladorCertificados.CA;
     using InstaladorCertificados.Properties;
-    using static InstaladorWindows.Pages.InstalarCertificadoPage;
+    using static InstaladorWindows.Pages.CreandoCertificadoPage;
     using System.Security.Cryptography.X509Certificates;
     using System.Security.Cryptography;
 
