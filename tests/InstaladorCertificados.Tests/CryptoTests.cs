@@ -21,6 +21,17 @@ namespace InstaladorCertificados.Tests
         }
 
         [Fact]
+        public void CreateDistinguishedNameKeepsCommaInsideValue()
+        {
+            var dn = Crypto.CreateDistinguishedName(new List<KeyValuePair<string, string>>
+            {
+                new("CN", "Ana"), new("O", "Solicitantes, S.A.")
+            });
+
+            Assert.Equal(new X500DistinguishedName("CN=Ana, O=\"Solicitantes, S.A.\"").RawData, dn.RawData);
+        }
+
+        [Fact]
         public void GeneratePkcs10LoadsBackWithSubjectAndPublicKey()
         {
             using var key = RSA.Create(2048);

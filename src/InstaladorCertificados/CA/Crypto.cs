@@ -78,52 +78,54 @@ namespace InstaladorCertificados.CA
 
         /// <summary>
         /// Only CN, OU, O, L, S and C keys are used; any other key is dropped. Entries keep input
-        /// order and duplicates repeat, e.g. [CN=Ana, O=X] gives "CN=Ana,O=X".
+        /// order and duplicates repeat, e.g. [CN=Ana, O=X] gives CN="Ana",O="X".
         /// </summary>
         public static X500DistinguishedName CreateDistinguishedName(List<KeyValuePair<string, string>> parametros)
         {
             var dnames = new List<string>();
             foreach (var p in parametros)
             {
+                // Each value is quoted, with inner quotes doubled, so a comma or equals sign inside
+                // it stays part of the value.
+                var valor = "\"" + p.Value.Replace("\"", "\"\"") + "\"";
                 if (p.Key.Equals(CN_PARAM, StringComparison.Ordinal))
                 {
-                    dnames.Add("CN=" + p.Value);
+                    dnames.Add("CN=" + valor);
                     continue;
                 }
 
                 if ("O".Equals(p.Key, StringComparison.Ordinal))
                 {
-                    dnames.Add("O=" + p.Value);
+                    dnames.Add("O=" + valor);
                     continue;
                 }
 
                 if ("L".Equals(p.Key, StringComparison.Ordinal))
                 {
-                    dnames.Add("L=" + p.Value);
+                    dnames.Add("L=" + valor);
                     continue;
                 }
 
                 if ("C".Equals(p.Key, StringComparison.Ordinal))
                 {
-                    dnames.Add("C=" + p.Value);
+                    dnames.Add("C=" + valor);
                     continue;
                 }
 
                 if (p.Key.Equals(OU_PARAM, StringComparison.Ordinal))
                 {
-                    dnames.Add("OU=" + p.Value);
+                    dnames.Add("OU=" + valor);
                     continue;
                 }
 
                 if ("S".Equals(p.Key, StringComparison.Ordinal))
                 {
-                    dnames.Add("S=" + p.Value);
+                    dnames.Add("S=" + valor);
                     continue;
                 }
             }
 
-            // Values are joined unescaped, so a comma or equals sign inside a value changes the
-            // parsed name. An empty list gives an empty name.
+            // An empty list gives an empty name.
             return new X500DistinguishedName(String.Join(",", dnames));
         }
     }

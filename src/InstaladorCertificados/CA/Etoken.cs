@@ -28,7 +28,7 @@ namespace InstaladorCertificados.CA
             }
 
             var pkcs11InteropFactory = new Pkcs11InteropFactories();
-            var pkcs11Library1 = pkcs11InteropFactory.Pkcs11LibraryFactory.LoadPkcs11Library(
+            using var pkcs11Library1 = pkcs11InteropFactory.Pkcs11LibraryFactory.LoadPkcs11Library(
                 pkcs11InteropFactory, pkcs11Library, AppType.SingleThreaded);
 
             var signedCms = new SignedCms();
@@ -42,7 +42,7 @@ namespace InstaladorCertificados.CA
                 // Repeats the WithTokenPresent filter in case the token was removed after the slot
                 // list was built.
                 if (!slot.GetSlotInfo().SlotFlags.TokenPresent) continue;
-                var session = slot.OpenSession(SessionType.ReadWrite);
+                using var session = slot.OpenSession(SessionType.ReadWrite);
 
                 foreach (var certificate in certificates)
                 {

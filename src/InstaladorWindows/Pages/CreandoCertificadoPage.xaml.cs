@@ -151,7 +151,8 @@ namespace InstaladorWindows.Pages
                         // The token is only accepted when this provider key exists under HKLM; if
                         // it is missing the whole process stops with an error before any key is
                         // created.
-                        if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\eToken Base Cryptographic Provider") == null)
+                        using var proveedor = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\eToken Base Cryptographic Provider");
+                        if (proveedor == null)
                         {
                             throw new AutoridadCertificadoraException(Resources.mensajeEtokenNoInstalado);
                         }
@@ -165,7 +166,8 @@ namespace InstaladorWindows.Pages
                 }
                 else
                 {
-                    if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\eToken Base Cryptographic Provider") == null)
+                    using var proveedor = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\Defaults\Provider\eToken Base Cryptographic Provider");
+                    if (proveedor == null)
                     {
                         throw new AutoridadCertificadoraException(Resources.mensajeEtokenNoInstalado);
                     }
