@@ -19,17 +19,17 @@ namespace InstaladorCertificados.CA
         public static void ImportCertificate(byte[] pkcs7)
         {
             // ETOKEN_PKCS11 points at another PKCS#11 library, such as SoftHSM2 where no eToken is present.
-            var pkcs11Library = Environment.GetEnvironmentVariable("ETOKEN_PKCS11") ?? @"c:\Windows\system32\eTPKCS11.dll";
+            var pkcs11LibraryPath = Environment.GetEnvironmentVariable("ETOKEN_PKCS11") ?? @"c:\Windows\system32\eTPKCS11.dll";
             // Checked first so a machine without the token middleware gets a readable message
             // instead of a native load error.
-            if (!File.Exists(pkcs11Library))
+            if (!File.Exists(pkcs11LibraryPath))
             {
                 throw new AutoridadCertificadoraException(Resources.mensajeEtokenNoInstalado);
             }
 
             var pkcs11InteropFactory = new Pkcs11InteropFactories();
-            using var pkcs11Library1 = pkcs11InteropFactory.Pkcs11LibraryFactory.LoadPkcs11Library(
-                pkcs11InteropFactory, pkcs11Library, AppType.SingleThreaded);
+            using var pkcs11Library = pkcs11InteropFactory.Pkcs11LibraryFactory.LoadPkcs11Library(
+                pkcs11InteropFactory, pkcs11LibraryPath, AppType.SingleThreaded);
 
             var signedCms = new SignedCms();
             // Only the certificates carried in the PKCS#7 are used; its signature is not verified
@@ -37,7 +37,7 @@ namespace InstaladorCertificados.CA
             signedCms.Decode(pkcs7);
             var certificates = signedCms.Certificates;
 
-            foreach (var slot in pkcs11Library1.GetSlotList(SlotsType.WithTokenPresent))
+            foreach (var slot in pkcs11Library.GetSlotList(SlotsType.WithTokenPresent))
             {
                 // Repeats the WithTokenPresent filter in case the token was removed after the slot
                 // list was built.
@@ -116,8 +116,7 @@ namespace InstaladorCertificados.CA
                     new DerInteger(certificate.SerialNumberBytes.ToArray()).GetDerEncoded())
             };
 
-            IList<IObjectHandle> foundObject = session.FindAllObjects(searchTemplate);
-            return foundObject.Count > 0;
+            return session.FindAllObjects(searchTemplate).Count > 0;
         }
     }
 }
