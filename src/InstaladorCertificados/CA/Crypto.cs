@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using InstaladorCertificados.Properties;
 
 namespace InstaladorCertificados.CA
 {
@@ -94,19 +93,19 @@ namespace InstaladorCertificados.CA
                     continue;
                 }
 
-                if ("O".Equals(p.Key, StringComparison.Ordinal))
+                if (p.Key.Equals(O_PARAM, StringComparison.Ordinal))
                 {
                     dnames.Add("O=" + valor);
                     continue;
                 }
 
-                if ("L".Equals(p.Key, StringComparison.Ordinal))
+                if (p.Key.Equals(L_PARAM, StringComparison.Ordinal))
                 {
                     dnames.Add("L=" + valor);
                     continue;
                 }
 
-                if ("C".Equals(p.Key, StringComparison.Ordinal))
+                if (p.Key.Equals(C_PARAM, StringComparison.Ordinal))
                 {
                     dnames.Add("C=" + valor);
                     continue;
@@ -118,7 +117,7 @@ namespace InstaladorCertificados.CA
                     continue;
                 }
 
-                if ("S".Equals(p.Key, StringComparison.Ordinal))
+                if (p.Key.Equals(S_PARAM, StringComparison.Ordinal))
                 {
                     dnames.Add("S=" + valor);
                     continue;
