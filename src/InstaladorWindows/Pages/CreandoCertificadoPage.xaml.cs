@@ -13,7 +13,6 @@ namespace InstaladorWindows.Pages
     using Windows.Storage;
     using InstaladorCertificados.CA;
     using InstaladorCertificados.Properties;
-    using static InstaladorWindows.Pages.CreandoCertificadoPage;
     using System.Security.Cryptography.X509Certificates;
     using System.Security.Cryptography;
 
@@ -98,30 +97,30 @@ namespace InstaladorWindows.Pages
                     Etoken.ImportCertificate(certificadoFirmado);
                 }
 
-                ContentDialog successNavegate = new ContentDialog()
+                ContentDialog successDialog = new ContentDialog()
                 {
                     Title = "Éxito!",
                     Content = "Certificado instalado exitosamente!",
                     CloseButtonText = "Salir",
                 };
-                successNavegate.Closed += this.NavigateOnClosed;
+                successDialog.Closed += this.NavigateOnClosed;
                 // A ContentDialog needs a XamlRoot before ShowAsync in WinUI 3, or it cannot be
                 // shown.
-                successNavegate.XamlRoot = this.Content.XamlRoot;
-                await successNavegate.ShowAsync();
+                successDialog.XamlRoot = this.Content.XamlRoot;
+                await successDialog.ShowAsync();
             }
             catch (Exception exception)
             {
-                Console.Write(exception.StackTrace.ToString());
-                ContentDialog successNavegate = new ContentDialog()
+                Console.Write(exception.StackTrace);
+                ContentDialog errorDialog = new ContentDialog()
                 {
                     Title = "Error!",
                     Content = exception.Message,
                     CloseButtonText = "Salir",
                 };
-                successNavegate.Closed += this.NavigateOnClosed;
-                successNavegate.XamlRoot = this.Content.XamlRoot;
-                await successNavegate.ShowAsync();
+                errorDialog.Closed += this.NavigateOnClosed;
+                errorDialog.XamlRoot = this.Content.XamlRoot;
+                await errorDialog.ShowAsync();
             }
         }
 
