@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using InstaladorWindows.Pages;
 using Microsoft.UI;
@@ -15,7 +14,6 @@ namespace InstaladorWindows
         {
             InitializeComponent();
             //para obter a versão do arquivo
-            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             var versao = Assembly.GetExecutingAssembly().GetName().Version;
             // Major and minor come from the assembly version, while the third part is always the
             // literal "17".
